@@ -39,10 +39,10 @@ namespace ADReader
         public const string Arg_Simulate = @"/simulate";
 
         /// <summary>
-        /// Only Filter is set on this searcher, so the search root and scope are the
-        /// DirectorySearcher defaults.
+        /// The search root is an entry with an empty path, the directory's default naming
+        /// context; only Filter is set besides, so the scope is the DirectorySearcher default.
         /// </summary>
-        DirectorySearcher dirSearcher = new DirectorySearcher();
+        DirectorySearcher dirSearcher = new DirectorySearcher(new DirectoryEntry());
 
         private string _searchFilter = searchDefaultFilter;
         private string _key = defaultKey;
