@@ -200,55 +200,55 @@ namespace ADReader
                 }
                 else
                 {
-                    SearchResultCollection colResults = dirSearcher.FindAll();
-
-                    if (this._writeMessages) Console.WriteLine("entries found: " + colResults.Count);
-                    for (int i = 0; i < colResults.Count; i++)
+                    using (SearchResultCollection colResults = dirSearcher.FindAll())
                     {
-                        foreach (string propName in colResults[i].Properties.PropertyNames)
+                        if (this._writeMessages) Console.WriteLine("entries found: " + colResults.Count);
+                        for (int i = 0; i < colResults.Count; i++)
                         {
-                            // This is an exact, case-sensitive match, so the key must be spelled
-                            // the way the search result names the property.
-                            if (propName == this._key)
+                            foreach (string propName in colResults[i].Properties.PropertyNames)
                             {
-                                if (colResults[i].GetDirectoryEntry().Properties[propName] == null || colResults[i].GetDirectoryEntry().Properties[propName].Value == null)
+                                // This is an exact, case-sensitive match, so the key must be spelled
+                                // the way the search result names the property.
+                                if (propName == this._key)
                                 {
-                                    val = string.Empty;
-                                }
-                                else
-                                {
-                                    val = colResults[i].GetDirectoryEntry().Properties[propName].Value.ToString();
-                                }
+                                    if (colResults[i].GetDirectoryEntry().Properties[propName] == null || colResults[i].GetDirectoryEntry().Properties[propName].Value == null)
+                                    {
+                                        val = string.Empty;
+                                    }
+                                    else
+                                    {
+                                        val = colResults[i].GetDirectoryEntry().Properties[propName].Value.ToString();
+                                    }
 
-                                // A multi-valued attribute's Value prints as its type name, for
-                                // example "System.Object[]". That string is how arrays are
-                                // detected and expanded here, one row per element.
-                                if (val == typeof(object[]).ToString())
-                                {
-                                    for (int ii = 0; ii <= ((object[])colResults[i].GetDirectoryEntry().Properties[propName].Value).GetUpperBound(0); ii++)
+                                    // A multi-valued attribute's Value prints as its type name, for
+                                    // example "System.Object[]". That string is how arrays are
+                                    // detected and expanded here, one row per element.
+                                    if (val == typeof(object[]).ToString())
                                     {
-                                        val = ((object[])colResults[i].GetDirectoryEntry().Properties[propName].Value)[ii].ToString();
-                                        this.ResultTableAddValue(val);
+                                        for (int ii = 0; ii <= ((object[])colResults[i].GetDirectoryEntry().Properties[propName].Value).GetUpperBound(0); ii++)
+                                        {
+                                            val = ((object[])colResults[i].GetDirectoryEntry().Properties[propName].Value)[ii].ToString();
+                                            this.ResultTableAddValue(val);
+                                        }
                                     }
-                                }
-                                else if (val == typeof(byte[]).ToString())
-                                {
-                                    // Each element of a byte array is stored as its decimal
-                                    // number, one row per byte.
-                                    for (int iii = 0; iii <= ((byte[])colResults[i].GetDirectoryEntry().Properties[propName].Value).GetUpperBound(0); iii++)
+                                    else if (val == typeof(byte[]).ToString())
                                     {
-                                        val = ((byte[])colResults[i].GetDirectoryEntry().Properties[propName].Value)[iii].ToString();
-                                        this.ResultTableAddValue(val);
+                                        // Each element of a byte array is stored as its decimal
+                                        // number, one row per byte.
+                                        for (int iii = 0; iii <= ((byte[])colResults[i].GetDirectoryEntry().Properties[propName].Value).GetUpperBound(0); iii++)
+                                        {
+                                            val = ((byte[])colResults[i].GetDirectoryEntry().Properties[propName].Value)[iii].ToString();
+                                            this.ResultTableAddValue(val);
+                                        }
                                     }
-                                }
-                                else
-                                {
-                                    ResultTableAddValue(val);
+                                    else
+                                    {
+                                        ResultTableAddValue(val);
+                                    }
                                 }
                             }
                         }
                     }
-                    colResults.Dispose();
                 }
 
                 // The return value counts rows kept after filtering, not directory entries found.
