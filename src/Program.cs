@@ -11,7 +11,7 @@ namespace ADReader
         static void Main(string[] args)
         {
             bool _go = true;
-            ADReader obj = new ADReader();
+            ADReader reader = new ADReader();
 
             foreach (string arg in args)
             {
@@ -51,34 +51,34 @@ namespace ADReader
                 {
                     if (arg == ADReader.Arg_Debug)
                     {
-                        obj.WriteMessages = arg == ADReader.Arg_Debug;
+                        reader.WriteMessages = arg == ADReader.Arg_Debug;
                     }
 
                     if (arg.StartsWith(ADReader.Arg_Key_Property))
                     {
                         // The value is whatever follows the "=". An empty value such as "/key="
                         // sets an empty key, which then matches no property.
-                        obj.Key = arg.Replace(ADReader.Arg_Key_Property, string.Empty);
+                        reader.Key = arg.Replace(ADReader.Arg_Key_Property, string.Empty);
                     }
 
                     if (arg.StartsWith(ADReader.Arg_Filter))
                     {
-                        obj.SearchFilter = arg.Replace(ADReader.Arg_Filter, string.Empty);
+                        reader.SearchFilter = arg.Replace(ADReader.Arg_Filter, string.Empty);
                     }
 
                     if (arg.StartsWith(ADReader.Arg_Path))
                     {
-                        obj.Path = arg.Replace(ADReader.Arg_Path, string.Empty);
+                        reader.Path = arg.Replace(ADReader.Arg_Path, string.Empty);
                     }
 
                     if (arg.StartsWith(ADReader.Arg_File))
                     {
-                        obj.Filename = arg.Replace(ADReader.Arg_File, string.Empty);
+                        reader.Filename = arg.Replace(ADReader.Arg_File, string.Empty);
                     }
 
                     if (arg == ADReader.Arg_Simulate)
                     {
-                        obj.Simulate = arg == ADReader.Arg_Simulate;
+                        reader.Simulate = arg == ADReader.Arg_Simulate;
                     }     
                 }
             }
@@ -87,9 +87,9 @@ namespace ADReader
             // uses all default values.
             if (_go)
             {
-                if (obj.WriteMessages) Console.WriteLine(@"starting process..");
-                obj.WriteFile();
-                if (obj.WriteMessages) Console.WriteLine(@"done.");
+                if (reader.WriteMessages) Console.WriteLine(@"starting process..");
+                reader.WriteFile();
+                if (reader.WriteMessages) Console.WriteLine(@"done.");
             }
         }
     }
